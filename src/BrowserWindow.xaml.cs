@@ -10,6 +10,7 @@
  */
 using System.Runtime.InteropServices;
 using System.Buffers;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
@@ -153,6 +154,42 @@ public partial class BrowserWindow : Window
         // Needs the size fields set above. It also lays out the toolbar for the current width.
         UpdateViewportInfo();
         Loaded += BrowserWindow_Loaded;
+    }
+
+    /// <summary>
+    /// Reopens the saved session's http and https tabs in order, or the start page when none is
+    /// left or there is no saved session. The saved cookies go back into the shared profile once
+    /// the first tab's core exists, before any tab navigates.
+    /// </summary>
+    private async void BrowserWindow_Loaded(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            SavedViewport? saved = _launch?.Saved;
+            Uri[] pages = saved?.Tabs.Select(TryWebsiteUri).OfType<Uri>().ToArray() ?? [];
+            if (pages.Length == 0)
+                pages = [_startUri];
+            for (int index = 0; index < pages.Length; index++)
+            {
+                WebView2 browser = AddTab(pages[index].Host);
+                await InitializeBrowserAsync(browser);
+                if (index == 0 && saved is not null)
+                    ViewportSessionCookies.Restore(browser.CoreWebView2.Profile.CookieManager, saved.SessionCookies);
+                browser.CoreWebView2.Navigate(pages[index].AbsoluteUri);
+            }
+
+            // ActiveTab counts saved pages; out of range, the last tab added stays selected.
+            if (saved is not null && BrowserTabs.Items.OfType<TabItem>().ElementAtOrDefault(saved.ActiveTab) is { } active)
+                BrowserTabs.SelectedItem = active;
+        }
+        catch (ObjectDisposedException)
+        {
+            // The window closed or the tab was removed while it started.
+        }
+        catch (Exception ex)
+        {
+            ShowBrowserError(ex, "The browser could not open the page or restore the saved session.");
+        }
     }
 
     /// <summary>
@@ -967,7 +1004,7 @@ public partial class BrowserWindow : Window
             ObjectDisposedException.ThrowIf(_closed || !BrowserTabs.Items.Contains(browser.Parent), browser);
             await InitializeBrowserAsync(browser);
             ObjectDisposedException.ThrowIf(_closed || !BrowserTabs.Items.Contains(browser.Parent), browser);
-            browser.CoreWebView2.NewWindow = e.NewWindow;
+            e.NewWindow = browser.CoreWebView2;
             e.Handled = true;
         }
         catch (Exception ex)

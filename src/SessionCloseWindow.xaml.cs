@@ -30,3 +30,9 @@ Choice = SessionCloseChoice.Destroy;
 DialogResult = true;
 }
 }
+
+internal enum SessionCloseChoice
+{
+Save,
+Destroy
+}

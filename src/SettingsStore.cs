@@ -1,7 +1,7 @@
 /*
  * Loads AppSettings from the per-user file, falling back to two legacy paths in order and to
- * defaults on any exception. Data in the single-device shape or from a legacy path is rewritten to
- * the current file.
+ * defaults on any exception while reading. Data in the single-device shape or from a legacy path is
+ * rewritten to the current file where that can be written.
  */
 using System.Text.Json;
 using System.IO;
@@ -55,7 +55,14 @@ settings.Profiles = settings.Profiles
 if (loadedFromLegacyLocation)
 {
 // Copying to the current path means the next Load finds it first.
+try
+{
 Save(settings);
+}
+catch
+{
+// A failed copy keeps the loaded settings; the legacy file is read again next time.
+}
 }
 return settings;
 }
@@ -72,11 +79,18 @@ Profiles = [new DeviceProfile(
 legacy.Title,
 legacy.ViewportWidth,
 legacy.ViewportHeight,
-legacy.DevicePixelRatio,
+legacy.DevicePixelRatio is >= 0.5 and <= 4 ? legacy.DevicePixelRatio : 1,
 legacy.IsMobile,
 legacy.UserAgent)]
 };
+try
+{
 Save(migrated);
+}
+catch
+{
+// A failed rewrite keeps the migrated settings; the old file is read again next time.
+}
 return migrated;
 }
 }
@@ -85,7 +99,7 @@ catch
 // Launching with defaults is safer than blocking because the settings file is corrupt.
 }
 
-// Reached on any exception, including one from saving migrated data.
+// Reached on any exception while reading.
 return AppSettings.CreateDefault();
 }
 

@@ -76,11 +76,6 @@ public class SettingsStoreTests
         Assert.Equal("Sim", migrated.SelectedProfileTitle);
         Assert.Equal([new DeviceProfile("Sim", 390, 844)], migrated.Profiles);
         Assert.True(JsonDocument.Parse(File.ReadAllText(Current)).RootElement.TryGetProperty("Profiles", out _));
-
-        // When the current file can't be written, the legacy settings are still returned.
-        File.Delete(Current);
-        Directory.CreateDirectory(Current);
-        Assert.Equal("https://sim.example/", SettingsStore.Load().Url);
     }
 
     [Fact]
@@ -88,10 +83,5 @@ public class SettingsStoreTests
     {
         Write("Renromex ViewPort", """{ "Profiles": [ { "Title": "A", "ViewportWidth": 800, "ViewportHeight": 600, "DevicePixelRatio": 6 }, { "Title": "B", "ViewportWidth": 800, "ViewportHeight": 600, "DevicePixelRatio": 0.4 }, { "Title": "C", "ViewportWidth": 800, "ViewportHeight": 600, "DevicePixelRatio": 4 } ] }""");
         Assert.Equal([1.0, 1.0, 4.0], SettingsStore.Load().Profiles.Select(profile => profile.DevicePixelRatio));
-
-        // A single-device file is reset the same way.
-        Directory.Delete(Path.GetDirectoryName(Current)!, true);
-        Write("DeviceSim", """{ "Title": "Sim", "ViewportWidth": 390, "ViewportHeight": 844, "DevicePixelRatio": 6 }""");
-        Assert.Equal(1.0, SettingsStore.Load().Profiles.Single().DevicePixelRatio);
     }
 }

@@ -9,7 +9,6 @@
  * icon follow the active tab's favicon, and a request counter drops stale loads.
  */
 using System.Runtime.InteropServices;
-using System.Buffers;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -20,7 +19,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using System.Text;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
@@ -299,7 +297,7 @@ public partial class BrowserWindow : Window
             }
             else
             {
-                // Taken for Discard, and also for Save when there is no launch. The launch ends
+                // Taken for Destroy, and also for Save when there is no launch. The launch ends
                 // its session, and OnClosed deletes the profile.
                 _launch?.EndSession();
                 _destroySession = true;
@@ -975,15 +973,15 @@ public partial class BrowserWindow : Window
         string root = Path.Combine(localAppData, "Renromex ViewPort", "WebView2");
         // Uses the first existing folder of three candidates under LocalApplicationData, or the
         // Renromex ViewPort folder when none exists. All profiles live under this folder.
-        string legacyRoot = new[]
+        string userDataFolder = new[]
             {
                 root,
                 Path.Combine(localAppData, "ViewRig", "WebView2"),
                 Path.Combine(localAppData, "DeviceSim", "WebView2")
             }
             .FirstOrDefault(Directory.Exists) ?? root;
-        Directory.CreateDirectory(legacyRoot);
-        return CoreWebView2Environment.CreateAsync(userDataFolder: legacyRoot);
+        Directory.CreateDirectory(userDataFolder);
+        return CoreWebView2Environment.CreateAsync(userDataFolder: userDataFolder);
     }
 
     /// <summary>

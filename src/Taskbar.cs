@@ -241,4 +241,4 @@ internal static class WindowTaskbarIdentity
 /// Stored inside launch.json as part of the launch data; System.Text.Json writes the thumbnail and
 /// cookie byte arrays as base64 strings. SavedAt sets the order of ListSaved.
 /// </summary>
-internal sealed record SavedViewport(string[] Tabs, int ActiveTab, int Width, int Height, byte[] Thumbnail, byte[] SessionCookies, DateTimeOffset SavedAt);
+internal sealed record SavedViewport(string[] Tabs, int ActiveTab, int Width, int Height, byte[]? Thumbnail, byte[]? SessionCookies, DateTimeOffset SavedAt);

@@ -281,13 +281,13 @@ public partial class BrowserWindow : Window
             if (_closed)
                 return;
 
-            SessionCloseWindow choice = new(_launch is not null) { Owner = this };
+            SessionCloseWindow dialog = new(_launch is not null) { Owner = this };
             // Dismissing the dialog leaves the session open, and finally clears _closingSession so
             // a later close asks again.
-            if (choice.ShowDialog() != true)
+            if (dialog.ShowDialog() != true)
                 return;
 
-            if (choice.Choice == SessionCloseChoice.Save && _launch is not null)
+            if (dialog.Choice == SessionCloseChoice.Save && _launch is not null)
             {
                 // The window is disabled while the capture awaits the browser, so tabs can't
                 // change mid-save.
